@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TslTools;
+
+public partial class App : Application
+{
+}
