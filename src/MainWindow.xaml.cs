@@ -10,6 +10,7 @@ namespace TslTools;
 public partial class MainWindow : Window
 {
     private Timer processCheckTimer;
+    private int checkRunning;
     private readonly string processName = "TslGame";
     private readonly string batFilePath = @"C:\Users\Administrator\Desktop\PUBG_11_OCTOBER_2017\TslGame\Binaries\Win64\LocalServer.bat";
 
@@ -23,12 +24,17 @@ public partial class MainWindow : Window
     private void StartProcessCheck()
     {
         // A due time of 0 runs the first check at once, then every 3000 ms; callbacks run on pool
-        // threads, so they can overlap if one takes longer than the period.
+        // threads, and CheckProcess skips a tick while an earlier check is still running.
         processCheckTimer = new Timer(CheckProcess, null, 0, 3000);
     }
 
     private void CheckProcess(object state)
     {
+        if (Interlocked.Exchange(ref checkRunning, 1) == 1)
+        {
+            return;
+        }
+
         // Matches by process name without the ".exe" extension; any running process with this name
         // counts as the server.
         bool processExists = Process.GetProcessesByName(processName).Length > 0;
@@ -39,6 +45,8 @@ public partial class MainWindow : Window
 
             StartLocalServer();
         }
+
+        Interlocked.Exchange(ref checkRunning, 0);
     }
 
     private void StartLocalServer()
@@ -55,8 +63,8 @@ public partial class MainWindow : Window
             };
 
             // This runs on the timer's thread pool callback and blocks until the script exits, so
-            // a long-running script holds that thread and further ticks run on other threads
-            // alongside it.
+            // a long-running script holds that thread and further ticks skip their check until
+            // it is done.
             using (Process process = Process.Start(startInfo))
             {
                 // Stderr is read asynchronously while stdout is read synchronously; reading both
