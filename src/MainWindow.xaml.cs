@@ -41,7 +41,7 @@ public partial class MainWindow : Window
 
         if (!processExists)
         {
-            Log($"TslGame not found! Attempting to restart...");
+            Log("TslGame not found! Attempting to restart...");
 
             StartLocalServer();
         }
